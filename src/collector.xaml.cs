@@ -112,6 +112,7 @@ namespace Collector
 			if (!File.Exists(basedir + "EscapeFromTarkov.exe"))
 			{
 				MessageBox.Show("Game files not found.\n\nThe user profile should reside in [gamedir]\\user\\profiles\\\n[gamedir] is the directory that contains 'EscapeFromTarkov.exe'.", "Collector");
+				File.Delete("Collector.ini");
 				System.Diagnostics.Process.Start(Application.ResourceAssembly.Location);
 				Application.Current.Shutdown();
 				return;
