@@ -381,7 +381,10 @@ namespace Collector
 
 		private void CopyList(object sender, RoutedEventArgs e)
 		{
-
+			if (Keyboard.IsKeyDown(Key.LeftCtrl) && ((KeyEventArgs)e).Key == Key.C)
+			{
+				Clipboard.SetText(String.Join(Environment.NewLine, list1.Items.Cast<string>()));
+			}
 		}
 
 		private void UpdFull(object sender, RoutedEventArgs e)
