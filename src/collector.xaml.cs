@@ -450,8 +450,8 @@ namespace Collector
 			if (itemName.StartsWith("-"))
 				return;
 
-			// Strips the parentheses added to entries not yet started, so the name matches the
-			// questsNeeded values.
+			// Strips the parentheses added to entries not yet started, for the message and the
+			// wiki page.
 			if (itemName.StartsWith("("))
 				itemName = itemName.Substring(1,itemName.Length-2);
 
@@ -459,9 +459,7 @@ namespace Collector
 
 			foreach (KeyValuePair<string, string> item in questsNeeded)
 			{
-				// Entries not yet started are stored as YYY…ZZZ, so only started quests match here
-				// and show their trader.
-				if (item.Value == itemName)
+				if (item.Value.Replace("YYY", "(").Replace("ZZZ", ")") == x.SelectedItem.ToString())
                 {
 					questTraders.TryGetValue(item.Key, out trader);
 
