@@ -86,6 +86,7 @@ namespace Collector
 					ProfilePath = "";
 					File.Delete("Collector.ini");
 					this.Close();
+					return;
 				}
 			}
 
@@ -183,7 +184,7 @@ namespace Collector
 
 			DebugView("Search quest tasks", "QUESTS");
 
-			var resStarted = new List<string> { "Started", "2" };
+			var resStarted = new List<string> { "Started", "2", "AvailableForFinish", "3" };
 			var resSuccess = new List<string> { "Success", "4" };
 			var resFail = new List<string> { "Fail", "5" };
 
@@ -359,7 +360,9 @@ namespace Collector
 				}
 
 				MessageBox.Show("Invalid profile.\nProfiles are located in '[game folder]\\user\\profiles'.", "Collector");
-				ProfilePath = "";
+				// Only the first-run prompt clears the path; a loaded profile is kept.
+				if (profileJSData == null)
+					ProfilePath = "";
 			}
 			else
             {
