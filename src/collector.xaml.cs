@@ -150,12 +150,12 @@ namespace Collector
           
             foreach (JProperty row in (dynamic)questJSData)
             {
-				dynamic x = questJSData[(string)row.Name];
+				dynamic quest = questJSData[(string)row.Name];
 				string trader = "";
 
 				// A trader without a nickname entry leaves trader null, which ShowItemInfo turns
 				// into an empty prefix.
-				longnames.TryGetValue(String.Format("{0} Nickname", x.traderId), out trader);
+				longnames.TryGetValue(String.Format("{0} Nickname", quest.traderId), out trader);
 				questTraders.Add(row.Name, trader);
 			}
 
@@ -298,12 +298,12 @@ namespace Collector
 			int cnt = 0;
 			// Entries are ordered by display value, so marked entries sort on the YYY prefix;
 			// finished prerequisites are skipped below and not counted.
-			foreach (KeyValuePair<string, string> x in questsNeeded.OrderBy(x => x.Value).ToDictionary(x => x.Key, x => x.Value))
+			foreach (KeyValuePair<string, string> entry in questsNeeded.OrderBy(x => x.Value).ToDictionary(x => x.Key, x => x.Value))
 			{
-				if (x.Value.Contains("(done)"))
+				if (entry.Value.Contains("(done)"))
 					continue;
 
-				string val = x.Value;
+				string val = entry.Value;
 				val = val.Replace("YYY", "(");
 				val = val.Replace("ZZZ", ")");
 
@@ -444,12 +444,12 @@ namespace Collector
 
 		private void ShowItemInfo(object sender, MouseButtonEventArgs e)
 		{
-			var x = sender as ListBox;
+			var listBox = sender as ListBox;
 
-			if (x.SelectedItem == null)
+			if (listBox.SelectedItem == null)
 				return;
 			
-			string itemName = x.SelectedItem.ToString();
+			string itemName = listBox.SelectedItem.ToString();
 			if (itemName.StartsWith("-"))
 				return;
 
@@ -462,7 +462,7 @@ namespace Collector
 
 			foreach (KeyValuePair<string, string> item in questsNeeded)
 			{
-				if (item.Value.Replace("YYY", "(").Replace("ZZZ", ")") == x.SelectedItem.ToString())
+				if (item.Value.Replace("YYY", "(").Replace("ZZZ", ")") == listBox.SelectedItem.ToString())
                 {
 					questTraders.TryGetValue(item.Key, out trader);
 
