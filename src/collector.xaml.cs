@@ -77,9 +77,7 @@ namespace Collector
 
 			if (File.Exists("Collector.ini"))
 			{
-				string data = File.ReadAllText("Collector.ini");
-
-				ProfilePath = data;
+				ProfilePath = File.ReadAllText("Collector.ini");
 				if (!File.Exists(ProfilePath))
 				{
 					MessageBox.Show("Profile Path was not found: " + ProfilePath);
@@ -114,18 +112,18 @@ namespace Collector
 			{
 				MessageBox.Show("Game files not found.\n\nThe user profile should reside in [gamedir]\\user\\profiles\\\n[gamedir] is the directory that contains 'EscapeFromTarkov.exe'.", "Collector");
 				File.Delete("Collector.ini");
-				System.Diagnostics.Process.Start(Application.ResourceAssembly.Location);
+				Process.Start(Application.ResourceAssembly.Location);
 				Application.Current.Shutdown();
 				return;
 			}
 
 
-			dynamic localesData = (JObject)JsonConvert.DeserializeObject(File.ReadAllText(basedir + "Aki_Data\\Server\\database\\locales\\global\\en.json"));  //translations data
+			dynamic localesData = JsonConvert.DeserializeObject(File.ReadAllText(basedir + "Aki_Data\\Server\\database\\locales\\global\\en.json"));  //translations data
 			
             
             foreach (JProperty row in localesData)
             {
-				string key = row.Name.ToString();
+				string key = row.Name;
 				if (key.StartsWith("+"))
 					key = key.Substring(1);
 
@@ -144,13 +142,12 @@ namespace Collector
 
 			questTraders.Clear();
 
-			string qdata = File.ReadAllText(basedir + "Aki_Data\\Server\\database\\templates\\quests.json");
-			questJSData = (JObject)JsonConvert.DeserializeObject(qdata);   //quest (template) data
+			questJSData = (JObject)JsonConvert.DeserializeObject(File.ReadAllText(basedir + "Aki_Data\\Server\\database\\templates\\quests.json"));   //quest (template) data
 
           
             foreach (JProperty row in (dynamic)questJSData)
             {
-				dynamic quest = questJSData[(string)row.Name];
+				dynamic quest = questJSData[row.Name];
 				string trader = "";
 
 				// A trader without a nickname entry leaves trader null, which ShowItemInfo turns
